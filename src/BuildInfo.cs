@@ -1,3 +1,8 @@
+using MelonLoader;
+using FusOpt;
+
+[assembly: MelonInfo(typeof(FusOpt.Core), BuildInfo.Name, BuildInfo.Version, BuildInfo.Author, BuildInfo.DownloadLink)]
+
 namespace FusOpt
 {
     /// <summary>

@@ -24,7 +24,7 @@ namespace FusOpt.Systems
                     return -1f;
                 }
 
-                var remain = Config.HostCleanInterval.Value -
+                var remain = Mathf.Max(30f, Config.HostCleanInterval.Value) -
                              (Time.unscaledTime - _lastClean);
                 return Mathf.Max(0f, remain);
             }
@@ -50,11 +50,12 @@ namespace FusOpt.Systems
                 return;
             }
 
-            // Arming starts the interval from now, so turning auto clean on never triggers an
-            // immediate interval clean.
+            // Arming starts the interval and the threshold wait from now, so turning auto clean on
+            // never triggers an immediate clean.
             if (Config.HostAutoClean.Value && !_autoWasEnabled)
             {
                 _lastClean = Time.unscaledTime;
+                _lastThresholdCheck = _lastClean;
                 _autoWasEnabled = true;
                 Core.Log.Msg("[Host] Auto clean armed — waiting for first interval.");
             }

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.Rendering;
-using FusOpt.Core;
+using static FusOpt.Core;
 
 namespace FusOpt.Systems
 {

@@ -1,6 +1,6 @@
 using UnityEngine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using FusOpt.Core;
+using static FusOpt.Core;
 
 namespace FusOpt.Systems
 {
