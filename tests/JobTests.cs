@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using BoneLib.BoneMenu;
 using LabFusion.Network;
-using LabFusion.Utilities;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -224,8 +223,8 @@ namespace FusOpt.Tests
         public void HostCleanNow_DespawnsAsHostAndRefusesAsClient()
         {
             ModHost.Start();
-            var prop = ModHost.Prop(5f);
-            PooleeUtilities.Spawn(prop);
+            var prop = ModHost.HostWithSpawnedProp();
+            NetworkInfo.IsHost = false;
             var clean = ModHost.Menu<FunctionElement>("Clean Server Now (wipes props)", "Host Tools");
             var log = ModHost.CaptureLog();
 
@@ -234,7 +233,6 @@ namespace FusOpt.Tests
             Assert.Contains("[Warning] Host clean requires", log.ToString());
             Assert.True(prop.activeInHierarchy);
 
-            NetworkInfo.HasServer = true;
             NetworkInfo.IsHost = true;
             var unloads = Resources.UnloadCount;
             clean.Press();
@@ -247,10 +245,7 @@ namespace FusOpt.Tests
         public void HostAutoClean_CleansOnceTheIntervalHasPassed()
         {
             var core = ModHost.Start();
-            NetworkInfo.HasServer = true;
-            NetworkInfo.IsHost = true;
-            var prop = ModHost.Prop(5f);
-            PooleeUtilities.Spawn(prop);
+            var prop = ModHost.HostWithSpawnedProp();
             var interval = ModHost.Menu<FloatElement>("Clean Interval (s)", "Host Tools");
             for (var i = 0; i < 15; i++)
             {

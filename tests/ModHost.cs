@@ -64,6 +64,18 @@ namespace FusOpt.Tests
             return go;
         }
 
+        /// <summary>
+        /// Makes this player the session's host, with one prop spawned into the session.
+        /// </summary>
+        public static GameObject HostWithSpawnedProp()
+        {
+            NetworkInfo.HasServer = true;
+            NetworkInfo.IsHost = true;
+            var prop = Prop(5f);
+            LabFusion.Utilities.PooleeUtilities.Spawn(prop);
+            return prop;
+        }
+
         public static bool Hidden(GameObject prop)
         {
             return !prop.GetComponentsInChildren<Renderer>(true)[0].enabled;
