@@ -31,14 +31,15 @@ namespace BoneLib.BoneMenu
 {
     public abstract class Element
     {
+        /// <summary>
+        /// The colour only tints the element in game, so it is not kept.
+        /// </summary>
         protected Element(string name, Color color)
         {
             ElementName = name;
-            ElementColor = color;
         }
 
         public string ElementName { get; set; }
-        public Color ElementColor { get; set; }
     }
 
     /// <summary>

@@ -15,16 +15,10 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
-            DownloadLink = downloadLink;
         }
 
         public System.Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     public abstract class MelonMod
@@ -123,7 +117,7 @@ namespace MelonLoader
         /// </summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T defaultValue, string description = null)
         {
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, Value = defaultValue };
+            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Value = defaultValue };
             if (_saved != null && _saved.TryGetValue(identifier, out var value))
             {
                 entry.Value = TomletMain.To<T>(value);
@@ -136,7 +130,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string Description { get; internal set; }
         internal abstract object BoxedValue { get; }
     }
 
