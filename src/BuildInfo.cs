@@ -1,7 +1,7 @@
 using MelonLoader;
 using FusOpt;
 
-[assembly: MelonInfo(typeof(FusOpt.Core), BuildInfo.Name, BuildInfo.Version, BuildInfo.Author, BuildInfo.DownloadLink)]
+[assembly: MelonInfo(typeof(Core), BuildInfo.Name, BuildInfo.Version, BuildInfo.Author, BuildInfo.DownloadLink)]
 
 namespace FusOpt
 {

@@ -1,6 +1,5 @@
 using FusOpt.Systems;
 using LabFusion.Network;
-using LabFusion.Utilities;
 using MelonLoader;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using FusOpt;
 using LabFusion.Network;
 using LabFusion.Utilities;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.Rendering;
-using static FusOpt.Core;
 
 namespace FusOpt.Systems
 {
