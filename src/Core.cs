@@ -32,7 +32,7 @@ namespace FusOpt
 
             Log.Msg("========================================");
             Log.Msg("  FusOpt — Fusion Lobby Optimizer");
-            Log.Msg("  v1.0.1  |  open source");
+            Log.Msg("  v" + BuildInfo.Version + "  |  open source");
             Log.Msg("========================================");
 
             Config.Setup();
